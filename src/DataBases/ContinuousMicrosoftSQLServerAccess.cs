@@ -59,8 +59,6 @@ namespace FenviVo.DataBases
             Int32 CommandEffectRows = Int32.MinValue;
             try
             {
-                // BeginTransaction throws when the connection is closed, as it is after the array
-                // or List overload has run.
                 transaction = connection.BeginTransaction();
 
                 command = sQLServerCommand.GetSqlCommand(ref connection, ref transaction);
@@ -98,9 +96,6 @@ namespace FenviVo.DataBases
                     CommandEffectRows += MultipleCommand.ExecuteNonQuery();
                 }
                 transaction.Commit();
-                // Closes the shared connection, so later calls on this instance fail until it is
-                // reopened, and it is never reopened here.
-                connection.Close();
             }
             catch (Exception ex)
             {
@@ -133,7 +128,6 @@ namespace FenviVo.DataBases
                 LocalTransaction.Commit();
                 // Disposed here and again in finally; Dispose may be called more than once.
                 LocalTransaction.Dispose();
-                connection.Close();
             }
             catch (Exception ex)
             {

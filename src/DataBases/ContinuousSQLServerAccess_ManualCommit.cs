@@ -76,16 +76,12 @@ namespace FenviVo.DataBases
             Int32 CommandEffectRows = Int32.MinValue;
             try
             {
-                // Writes after the last Commit or RollBack join the still-open transaction; only a
-                // closed one is replaced.
-                if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); }
+                // Writes after the last Commit or RollBack start a new transaction; until then they
+                // join the open one, which counts as pending from the moment it begins.
+                if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); TransactionCommitted = false; }
 
                 command = sQLServerCommand.GetSqlCommand(ref connection, ref transaction);
                 CommandEffectRows = command.ExecuteNonQuery();
-
-                // Set only after the command succeeds; a failed first command leaves the flag
-                // true, so Commit and RollBack then do nothing.
-                TransactionCommitted = false;
             }
             catch (Exception ex)
             {
@@ -110,7 +106,7 @@ namespace FenviVo.DataBases
             Int32 CommandEffectRows = 0;
             try
             {
-                if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); }
+                if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); TransactionCommitted = false; }
 
                 // This command is never executed; each element builds its own SqlCommand, and
                 // those are not disposed.
@@ -119,9 +115,6 @@ namespace FenviVo.DataBases
                 {
                     SqlCommand MultipleCommand = sql.GetSqlCommand(ref connection, ref transaction);
                     CommandEffectRows += MultipleCommand.ExecuteNonQuery();
-                    // Set after each command, so a failure on a later one still leaves earlier
-                    // work pending for RollBack.
-                    TransactionCommitted = false;
                 }
             }
             catch (Exception ex)
@@ -139,7 +132,7 @@ namespace FenviVo.DataBases
         {
             try
             {
-                if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); }
+                if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); TransactionCommitted = false; }
 
                 command = new SqlCommand(String.Empty, connection, transaction);
                 foreach (MicrosoftSQLServerCommand sql in sQLServerCommands)
@@ -148,9 +141,6 @@ namespace FenviVo.DataBases
                     MultipleCommand.ExecuteNonQuery();
 
                 }
-                // Set only after every command succeeds; if the first throws, the flag stays true
-                // although earlier calls may have written.
-                TransactionCommitted = false;
 
             }
             catch (Exception ex)

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using FenviVo.DataBases;
+using Xunit;
+
+[Collection("SQL Server")]
+public class DataBaseTests
+{
+    readonly StandIn standIn;
+
+    public DataBaseTests(StandIn standIn)
+    {
+        this.standIn = standIn;
+    }
+
+    MicrosoftSQLServerAccess OneShot(String password = StandIn.Password)
+    {
+        return new MicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, password);
+    }
+
+    ContinuousSQLServerAccess_ManualCommit ManualCommit()
+    {
+        return new ContinuousSQLServerAccess_ManualCommit(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password);
+    }
+
+    String NewTable(String name)
+    {
+        OneShot().ExecuteSQLNoneQuery(new MicrosoftSQLServerCommand("CREATE TABLE " + name + " (Id INT)"));
+        return name;
+    }
+
+    static MicrosoftSQLServerCommand Insert(String table, Int32 id)
+    {
+        var command = new MicrosoftSQLServerCommand("INSERT INTO " + table + " (Id) VALUES (@Id)");
+        command.AddParameter("@Id", id);
+        return command;
+    }
+
+    static MicrosoftSQLServerCommand CountOf(String table)
+    {
+        return new MicrosoftSQLServerCommand("SELECT COUNT(*) AS N FROM " + table);
+    }
+
+    /// <summary>
+    /// Counts the committed rows, as another connection sees them.
+    /// </summary>
+    Int32 CommittedRows(String table)
+    {
+        using (var access = new ContinuousMicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password))
+        {
+            return (Int32)access.ExecuteQuery(CountOf(table)).Rows[0]["N"];
+        }
+    }
+
+    /// <summary>
+    /// Runs a constructor that fails on an object the test keeps, so its FailToConnectToDataBaseReason can be read.
+    /// </summary>
+    static void AssertConstructorKeepsReason(Type type, params Object[] arguments)
+    {
+        var access = (DataBaseAccessBase)FormatterServices.GetUninitializedObject(type);
+        var constructor = type.GetConstructor(arguments.Select(a => typeof(String)).ToArray());
+        var thrown = Assert.Throws<TargetInvocationException>(() => constructor.Invoke(access, arguments));
+        Assert.IsType<SqlException>(thrown.InnerException);
+        Assert.StartsWith(thrown.InnerException.Message + "[StackTrace]", access.FailToConnectToDataBaseReason);
+    }
+
+    [Fact]
+    public void OneShotWritesCommitAndReturnTheRowsAffected()
+    {
+        var access = OneShot();
+        Assert.Equal("", access.TestConnection());
+        String table = NewTable("OneShot");
+        Assert.Equal(1, access.ExecuteSQLNoneQuery(Insert(table, 1)));
+        Assert.Equal(2, access.ExecuteSQLNoneQuery(new[] { Insert(table, 2), Insert(table, 3) }));
+        Assert.Equal(3, CommittedRows(table));
+    }
+
+    [Fact]
+    public void OneShotArrayWithAFailingElementRollsBackWhole()
+    {
+        String table = NewTable("OneShotRollBack");
+        var failing = new MicrosoftSQLServerCommand("INSERT INTO NoSuchTable (Id) VALUES (1)");
+        var thrown = Assert.Throws<SqlException>(() => OneShot().ExecuteSQLNoneQuery(new[] { Insert(table, 1), failing }));
+        Assert.Contains("no such table", thrown.Message);
+        Assert.Equal(0, CommittedRows(table));
+    }
+
+    [Fact]
+    public void ConnectionFailuresGiveTheirReason()
+    {
+        String nothingListening = "127.0.0.1," + StandIn.FreePort();
+        Assert.Contains("[StackTrace]", new MicrosoftSQLServerAccess(nothingListening, StandIn.Catalog, StandIn.User, StandIn.Password).TestConnection());
+        Assert.StartsWith("Login failed for user 'sa'.", OneShot("wrong").TestConnection());
+
+        AssertConstructorKeepsReason(typeof(ContinuousMicrosoftSQLServerAccess), nothingListening, StandIn.Catalog, StandIn.User, StandIn.Password);
+        AssertConstructorKeepsReason(typeof(ContinuousSQLServerAccess_ManualCommit),
+            "Data Source=" + standIn.Server + ";Initial Catalog=" + StandIn.Catalog + ";User ID=" + StandIn.User + ";Password=wrong");
+    }
+
+    [Fact]
+    public void ContinuousAccessServesAnyCallsInAnyOrderOnOneConnection()
+    {
+        String table = NewTable("Continuous");
+        var select = new MicrosoftSQLServerCommand("SELECT Id FROM " + table + " ORDER BY Id");
+        var access = new ContinuousMicrosoftSQLServerAccess(
+            "Data Source=" + standIn.Server + ";Initial Catalog=" + StandIn.Catalog + ";User ID=" + StandIn.User + ";Password=" + StandIn.Password);
+        Assert.Equal(2, access.ExecuteSQLNoneQuery(new[] { Insert(table, 1), Insert(table, 2) }));
+        access.ExecuteSQLNoneQuery(new List<MicrosoftSQLServerCommand> { Insert(table, 3) });
+        Assert.Equal(1, access.ExecuteSQLNoneQuery(Insert(table, 4)));
+        Assert.Equal(4, CommittedRows(table));
+
+        DataTable numbers = access.ExecuteQuery(select, "Numbers");
+        Assert.Equal("Numbers", numbers.TableName);
+        Assert.Equal(new Object[] { 1, 2, 3, 4 }, numbers.Rows.Cast<DataRow>().Select(row => row["Id"]));
+
+        DataSet set = null;
+        access.ExecuteQuery(select, ref set, "First");
+        access.ExecuteQuery(CountOf(table), ref set, "Second");
+        Assert.Equal(4, set.Tables["First"].Rows.Count);
+        Assert.Equal(4, set.Tables["Second"].Rows[0]["N"]);
+        Assert.Throws<ArgumentException>(() => access.ExecuteQuery(select, ref set, "First"));
+
+        access.Dispose();
+        Assert.Throws<InvalidOperationException>(() => access.ExecuteQuery(select));
+    }
+
+    [Fact]
+    public void ManualCommitKeepsWritesPendingUntilCommitOrRollBack()
+    {
+        String table = NewTable("ManualCommit");
+        using (var access = ManualCommit())
+        {
+            access.ExecuteSQLNoneQuery(Insert(table, 1));
+            Assert.Equal(2, access.ExecuteSQLNoneQuery(new[] { Insert(table, 2), Insert(table, 3) }));
+            access.ExecuteSQLNoneQuery(new List<MicrosoftSQLServerCommand> { Insert(table, 4) });
+            Assert.Equal(4, access.ExecuteQuery(CountOf(table)).Rows[0]["N"]);
+            Assert.Equal(0, CommittedRows(table));
+
+            access.Commit();
+            Assert.Equal(4, CommittedRows(table));
+
+            access.ExecuteSQLNoneQuery(Insert(table, 5));
+            access.RollBack();
+            access.ExecuteSQLNoneQuery(Insert(table, 6));
+            DataSet set = null;
+            access.ExecuteQuery(CountOf(table), ref set, "Pending");
+            Assert.Equal(5, set.Tables["Pending"].Rows[0]["N"]);
+        }
+        Assert.Equal(4, CommittedRows(table));
+    }
+
+    [Fact]
+    public void ManualCommitRollsBackAFailedFirstWriteAndGoesOn()
+    {
+        String table = NewTable("ManualCommitFailure");
+        using (var access = ManualCommit())
+        {
+            Assert.Throws<SqlException>(() => access.ExecuteSQLNoneQuery(new MicrosoftSQLServerCommand("INSERT INTO NoSuchTable (Id) VALUES (1)")));
+            access.RollBack();
+            Assert.Equal(1, access.ExecuteSQLNoneQuery(Insert(table, 1)));
+            access.Commit();
+        }
+        Assert.Equal(1, CommittedRows(table));
+    }
+
+    [Fact]
+    public void CommandPackValuesReachTheServerAsParameters()
+    {
+        OneShot().ExecuteSQLNoneQuery(new MicrosoftSQLServerCommand(
+            "CREATE TABLE AllTypes (Text NVARCHAR(50), Whole INT, Big BIGINT, Flag BIT, Ratio FLOAT, Amount DECIMAL(18,2), Moment DATETIME, Missing NVARCHAR(10))"));
+        var names = new[] { "Text", "Whole", "Big", "Flag", "Ratio", "Amount", "Moment", "Missing" };
+        var values = new Object[] { "O'Brien 中文", 42, 9007199254740993L, true, 1.25, 12.34m, new DateTime(2026, 12, 13, 10, 30, 15), DBNull.Value };
+        var insert = new MicrosoftSQLServerCommand("INSERT INTO AllTypes VALUES (" + String.Join(", ", names.Select(name => "@" + name)) + ")");
+        for (Int32 i = 0; i < names.Length; i++)
+        {
+            insert.AddParameter("@" + names[i], values[i]);
+        }
+        Assert.Equal(1, OneShot().ExecuteSQLNoneQuery(insert));
+
+        var select = new MicrosoftSQLServerCommand("SELECT * FROM AllTypes WHERE Text = @Text");
+        select.AddParameter("@Text", "O'Brien 中文");
+        using (var access = new ContinuousMicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password))
+        {
+            Assert.Equal(values, access.ExecuteQuery(select).Rows[0].ItemArray);
+        }
+        Assert.Equal("Name:@Text,Value:O'Brien 中文", select.CommandParameters[0].ToString());
+    }
+}
