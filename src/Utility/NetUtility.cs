@@ -156,8 +156,10 @@ namespace FenviVo.Utility
                 try
                 {
                     String Value = String.Empty;
-                    HttpWebRequest HTTPWebReq = (HttpWebRequest)HttpWebRequest.Create(URL);
-                    String Parameter = Params;
+                    // With GET the parameters go in the URL's query string; with any other method in the body.
+                    Boolean SendAsQuery = String.Equals(HTTPMethod, "GET", StringComparison.OrdinalIgnoreCase) && !String.IsNullOrEmpty(Params);
+                    HttpWebRequest HTTPWebReq = (HttpWebRequest)HttpWebRequest.Create(SendAsQuery ? URL + (URL.Contains("?") ? "&" : "?") + Params : URL);
+                    String Parameter = SendAsQuery ? String.Empty : Params;
 
                     HTTPWebReq.Timeout = 60000;
                     HTTPWebReq.Method = HTTPMethod;
@@ -170,8 +172,6 @@ namespace FenviVo.Utility
 
                     try
                     {
-                        // Writing a body with the default "GET" method makes GetRequestStream
-                        // throw, so a non-empty Params needs a method such as POST.
                         if (!String.IsNullOrEmpty(Parameter))
                         {
                             Byte[] PostByteData = System.Text.UTF8Encoding.UTF8.GetBytes(Parameter);

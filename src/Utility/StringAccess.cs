@@ -65,10 +65,6 @@ namespace FenviVo.Utility
         {
             private UInt64 Chars;
             private List<BytesPerCharCount> DiffBytes;
-            /// <summary>
-            /// The constructor is protected, so outside code cannot create an instance to call
-            /// MeasureString on.
-            /// </summary>
             protected StringLengthStatistics()
             {
                 Chars = 0;
@@ -76,7 +72,10 @@ namespace FenviVo.Utility
             }
 
 
-            public StringLengthStatistics MeasureString(ref String InputString)
+            public UInt64 CharCount { get { return Chars; } }
+            public System.Collections.ObjectModel.ReadOnlyCollection<BytesPerCharCount> BytesPerCharCounts { get { return DiffBytes.AsReadOnly(); } }
+
+            public static StringLengthStatistics MeasureString(ref String InputString)
             {
                 StringLengthStatistics Result = new StringLengthStatistics();
                 Result.Chars = (UInt64)InputString.Length;
@@ -87,14 +86,20 @@ namespace FenviVo.Utility
                     String TestWord = InputString.Substring(i, 1);
                     Byte[] Bytes = System.Text.UTF8Encoding.UTF8.GetBytes(TestWord);
                     Boolean IsFounded = false;
-                    // DiffBytes starts empty and nothing here adds to it, so this loop body never
-                    // runs and no count grows.
                     for (Int32 j = 0; j < Result.DiffBytes.Count && !IsFounded; j++)
                     {
                         if (Result.DiffBytes[j].CharBytes == Bytes.Length)
                         {
                             Result.DiffBytes[j].Increase();
+                            IsFounded = true;
                         }
+                    }
+                    // A width not seen yet gets its own count.
+                    if (!IsFounded)
+                    {
+                        BytesPerCharCount NewWidth = new BytesPerCharCount((UInt32)Bytes.Length);
+                        NewWidth.Increase();
+                        Result.DiffBytes.Add(NewWidth);
                     }
                 }
                 return Result;
