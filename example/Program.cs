@@ -14,7 +14,7 @@ static class Program
     {
         var settings = ConfigurationManager.AppSettings;
         String server = settings["DataBaseServer"], catalog = settings["CatalogName"], user = settings["UserID"], password = settings["Password"];
-        Console.WriteLine("SQL Server: " + server + ", catalog " + catalog + ", user " + user);
+        Console.WriteLine("SQL Server: " + server + ", catalog " + catalog + ", user " + user + ", password " + new String('*', password.Length));
         var mail = new MailSettings();
         Console.WriteLine("Mail: " + mail.ServerAddress + ":" + mail.Portnumber + ", SSL " + mail.enableSSL + ", from " + mail.EMailFrom + ", password " + new String('*', mail.Password.Length));
 
