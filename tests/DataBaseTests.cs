@@ -23,6 +23,16 @@ public class DataBaseTests
         return new MicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, password);
     }
 
+    ContinuousMicrosoftSQLServerAccess Continuous()
+    {
+        return new ContinuousMicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password);
+    }
+
+    String ConnectionString(String password)
+    {
+        return "Data Source=" + standIn.Server + ";Initial Catalog=" + StandIn.Catalog + ";User ID=" + StandIn.User + ";Password=" + password;
+    }
+
     ContinuousSQLServerAccess_ManualCommit ManualCommit()
     {
         return new ContinuousSQLServerAccess_ManualCommit(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password);
@@ -51,7 +61,7 @@ public class DataBaseTests
     /// </summary>
     Int32 CommittedRows(String table)
     {
-        using (var access = new ContinuousMicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password))
+        using (var access = Continuous())
         {
             return (Int32)access.ExecuteQuery(CountOf(table)).Rows[0]["N"];
         }
@@ -98,8 +108,7 @@ public class DataBaseTests
         Assert.StartsWith("Login failed for user 'sa'.", OneShot("wrong").TestConnection());
 
         AssertConstructorKeepsReason(typeof(ContinuousMicrosoftSQLServerAccess), nothingListening, StandIn.Catalog, StandIn.User, StandIn.Password);
-        AssertConstructorKeepsReason(typeof(ContinuousSQLServerAccess_ManualCommit),
-            "Data Source=" + standIn.Server + ";Initial Catalog=" + StandIn.Catalog + ";User ID=" + StandIn.User + ";Password=wrong");
+        AssertConstructorKeepsReason(typeof(ContinuousSQLServerAccess_ManualCommit), ConnectionString("wrong"));
     }
 
     [Fact]
@@ -107,8 +116,7 @@ public class DataBaseTests
     {
         String table = NewTable("Continuous");
         var select = new MicrosoftSQLServerCommand("SELECT Id FROM " + table + " ORDER BY Id");
-        var access = new ContinuousMicrosoftSQLServerAccess(
-            "Data Source=" + standIn.Server + ";Initial Catalog=" + StandIn.Catalog + ";User ID=" + StandIn.User + ";Password=" + StandIn.Password);
+        var access = new ContinuousMicrosoftSQLServerAccess(ConnectionString(StandIn.Password));
         Assert.Equal(2, access.ExecuteSQLNoneQuery(new[] { Insert(table, 1), Insert(table, 2) }));
         access.ExecuteSQLNoneQuery(new List<MicrosoftSQLServerCommand> { Insert(table, 3) });
         Assert.Equal(1, access.ExecuteSQLNoneQuery(Insert(table, 4)));
@@ -184,7 +192,7 @@ public class DataBaseTests
 
         var select = new MicrosoftSQLServerCommand("SELECT * FROM AllTypes WHERE Text = @Text");
         select.AddParameter("@Text", "O'Brien 中文");
-        using (var access = new ContinuousMicrosoftSQLServerAccess(standIn.Server, StandIn.Catalog, StandIn.User, StandIn.Password))
+        using (var access = Continuous())
         {
             Assert.Equal(values, access.ExecuteQuery(select).Rows[0].ItemArray);
         }
