@@ -101,6 +101,17 @@ public class DataBaseTests
     }
 
     [Fact]
+    public void OneShotCallsAfterASuccessfulOneGiveTheirOwnConnectionError()
+    {
+        var own = new StandIn();
+        var access = new MicrosoftSQLServerAccess(own.Server, StandIn.Catalog, StandIn.User, StandIn.Password);
+        access.ExecuteSQLNoneQuery(new MicrosoftSQLServerCommand("CREATE TABLE Gone (Id INT)"));
+        own.Dispose();
+        Assert.Throws<SqlException>(() => access.ExecuteSQLNoneQuery(Insert("Gone", 1)));
+        Assert.Throws<SqlException>(() => access.ExecuteSQLNoneQuery(new[] { Insert("Gone", 2) }));
+    }
+
+    [Fact]
     public void ConnectionFailuresGiveTheirReason()
     {
         String nothingListening = "127.0.0.1," + StandIn.FreePort();
@@ -166,14 +177,20 @@ public class DataBaseTests
     public void ManualCommitRollsBackAFailedFirstWriteAndGoesOn()
     {
         String table = NewTable("ManualCommitFailure");
+        var failing = new MicrosoftSQLServerCommand("INSERT INTO NoSuchTable (Id) VALUES (1)");
         using (var access = ManualCommit())
         {
-            Assert.Throws<SqlException>(() => access.ExecuteSQLNoneQuery(new MicrosoftSQLServerCommand("INSERT INTO NoSuchTable (Id) VALUES (1)")));
+            Assert.Throws<SqlException>(() => access.ExecuteSQLNoneQuery(failing));
             access.RollBack();
             Assert.Equal(1, access.ExecuteSQLNoneQuery(Insert(table, 1)));
             access.Commit();
+            // A List whose later command fails leaves its earlier writes pending for RollBack.
+            Assert.Throws<SqlException>(() => access.ExecuteSQLNoneQuery(new List<MicrosoftSQLServerCommand> { Insert(table, 2), failing }));
+            access.RollBack();
+            Assert.Equal(1, access.ExecuteSQLNoneQuery(Insert(table, 3)));
+            access.Commit();
         }
-        Assert.Equal(1, CommittedRows(table));
+        Assert.Equal(2, CommittedRows(table));
     }
 
     [Fact]
@@ -189,6 +206,11 @@ public class DataBaseTests
             insert.AddParameter("@" + names[i], values[i]);
         }
         Assert.Equal(1, OneShot().ExecuteSQLNoneQuery(insert));
+        // A null value reaches the server as NULL, through the command pack and through the one-shot array's own loop.
+        var unset = new MicrosoftSQLServerCommand("UPDATE AllTypes SET Missing = @Missing");
+        unset.AddParameter("@Missing", null);
+        Assert.Equal(1, OneShot().ExecuteSQLNoneQuery(unset));
+        Assert.Equal(1, OneShot().ExecuteSQLNoneQuery(new[] { unset }));
 
         var select = new MicrosoftSQLServerCommand("SELECT * FROM AllTypes WHERE Text = @Text");
         select.AddParameter("@Text", "O'Brien 中文");

@@ -69,14 +69,12 @@ namespace FenviVo.DataBases
             }
             catch (Exception ex)
             {
-                // If BeginTransaction threw, transaction still holds the earlier value, which may
-                // already be disposed.
-                transaction.Rollback();
+                if (transaction != null) { transaction.Rollback(); }
                 throw ex;
             }
             finally
             {
-                if (transaction != null) { transaction.Dispose(); }
+                if (transaction != null) { transaction.Dispose(); transaction = null; }
                 if (command != null) { command.Dispose(); }
             }
             return CommandEffectRows;
@@ -99,12 +97,12 @@ namespace FenviVo.DataBases
             }
             catch (Exception ex)
             {
-                transaction.Rollback();
+                if (transaction != null) { transaction.Rollback(); }
                 throw ex;
             }
             finally
             {
-                if (transaction != null) { transaction.Dispose(); }
+                if (transaction != null) { transaction.Dispose(); transaction = null; }
                 if (command != null) { command.Dispose(); }
             }
             return CommandEffectRows;

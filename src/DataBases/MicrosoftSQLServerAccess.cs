@@ -77,7 +77,7 @@ namespace FenviVo.DataBases
             }
             finally
             {
-                if (transaction != null) { transaction.Dispose(); }
+                if (transaction != null) { transaction.Dispose(); transaction = null; }
                 if (command != null) { command.Dispose(); }
                 if (connection != null) { connection.Close(); connection.Dispose(); }
             }
@@ -106,7 +106,7 @@ namespace FenviVo.DataBases
                     command.Parameters.Clear();
                     foreach (DataBaseCommandParameter par in sql.CommandParameters)
                     {
-                        command.Parameters.AddWithValue(par.ParameterName, par.ParameterValue);
+                        command.Parameters.AddWithValue(par.ParameterName, par.ParameterValue ?? DBNull.Value);
                     }
                     CommandEffectRows += command.ExecuteNonQuery();
                 }
@@ -122,7 +122,7 @@ namespace FenviVo.DataBases
             }
             finally
             {
-                if (transaction != null) { transaction.Dispose(); }
+                if (transaction != null) { transaction.Dispose(); transaction = null; }
                 if (command != null) { command.Dispose(); }
                 if (connection != null) { connection.Close(); connection.Dispose(); }
             }

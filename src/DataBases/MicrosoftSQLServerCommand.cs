@@ -18,9 +18,8 @@ namespace FenviVo.DataBases
             SqlCommand GenerateCommand = new SqlCommand(_CommandBody, connection);
             foreach (DataBaseCommandParameter Par in _CommandParameters)
             {
-                // AddWithValue infers the SQL type from the .NET value, and a null value gives a
-                // parameter with no value rather than DBNull.
-                GenerateCommand.Parameters.AddWithValue(Par.ParameterName, Par.ParameterValue);
+                // AddWithValue infers the SQL type from the .NET value; a null value is sent as DBNull.
+                GenerateCommand.Parameters.AddWithValue(Par.ParameterName, Par.ParameterValue ?? DBNull.Value);
             }
             return GenerateCommand;
         }
@@ -30,7 +29,7 @@ namespace FenviVo.DataBases
             SqlCommand GenerateCommand = new SqlCommand(_CommandBody, connection, transaction);
             foreach (DataBaseCommandParameter Par in _CommandParameters)
             {
-                GenerateCommand.Parameters.AddWithValue(Par.ParameterName, Par.ParameterValue);
+                GenerateCommand.Parameters.AddWithValue(Par.ParameterName, Par.ParameterValue ?? DBNull.Value);
             }
             return GenerateCommand;
         }

@@ -174,6 +174,8 @@ class Session
         {
             string name = Encoding.Unicode.GetString(d, p + 1, d[p] * 2);
             p += 1 + d[p] * 2 + 1;
+            // A value sent with the default flag counts as not supplied: sp_executesql's parameters have no defaults.
+            if ((d[p - 1] & 0x02) != 0) throw new InvalidOperationException("The parameterized query '(" + values[1].Value + ")" + values[0].Value + "' expects the parameter '" + name + "', which was not supplied.");
             values.Add(new(name, ReadValue(d, ref p)));
         }
         RunSql((string)values[0].Value, values.Skip(2), true);
