@@ -54,14 +54,14 @@ namespace FenviVo.DataBases
             }
         }
 
-        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand sQLServerCommand)
+        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand SQLServerCommand)
         {
             Int32 CommandEffectRows = Int32.MinValue;
             try
             {
                 transaction = connection.BeginTransaction();
 
-                command = sQLServerCommand.GetSqlCommand(ref connection, ref transaction);
+                command = SQLServerCommand.GetSqlCommand(ref connection, ref transaction);
                 CommandEffectRows = command.ExecuteNonQuery();
 
                 // Commits at once; nothing from this call can be rolled back later.
@@ -80,7 +80,7 @@ namespace FenviVo.DataBases
             return CommandEffectRows;
         }
 
-        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand[] sQLServerCommands)
+        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand[] SQLServerCommands)
         {
             Int32 CommandEffectRows = 0;
             try
@@ -88,7 +88,7 @@ namespace FenviVo.DataBases
                 transaction = connection.BeginTransaction();
 
                 command = new SqlCommand(String.Empty, connection, transaction);
-                foreach (MicrosoftSQLServerCommand sql in sQLServerCommands)
+                foreach (MicrosoftSQLServerCommand sql in SQLServerCommands)
                 {
                     SqlCommand MultipleCommand = sql.GetSqlCommand(ref connection, ref transaction);
                     CommandEffectRows += MultipleCommand.ExecuteNonQuery();
@@ -108,7 +108,7 @@ namespace FenviVo.DataBases
             return CommandEffectRows;
         }
 
-        public void ExecuteSQLNoneQuery(List<MicrosoftSQLServerCommand> sQLServerCommands)
+        public void ExecuteSQLNoneQuery(List<MicrosoftSQLServerCommand> SQLServerCommands)
         {
             // A local transaction keeps this overload from changing the transaction field used by
             // Dispose.
@@ -118,7 +118,7 @@ namespace FenviVo.DataBases
                 LocalTransaction = connection.BeginTransaction();
 
                 command = new SqlCommand(String.Empty, connection, LocalTransaction);
-                foreach (MicrosoftSQLServerCommand sql in sQLServerCommands)
+                foreach (MicrosoftSQLServerCommand sql in SQLServerCommands)
                 {
                     SqlCommand MultipleCommand = sql.GetSqlCommand(ref connection, ref LocalTransaction);
                     MultipleCommand.ExecuteNonQuery();
@@ -139,12 +139,12 @@ namespace FenviVo.DataBases
             }
         }
 
-        public DataTable ExecuteQuery(MicrosoftSQLServerCommand sQLServerCommand, String TableName = "")
+        public DataTable ExecuteQuery(MicrosoftSQLServerCommand SQLServerCommand, String TableName = "")
         {
             try
             {
                 //以 SqlDataAdapter 取得資料後
-                adapter = new SqlDataAdapter(sQLServerCommand.GetSqlCommand(ref connection));
+                adapter = new SqlDataAdapter(SQLServerCommand.GetSqlCommand(ref connection));
                 DataTable Result = new DataTable();
                 if (!String.IsNullOrWhiteSpace(TableName))
                 {
@@ -164,7 +164,7 @@ namespace FenviVo.DataBases
             }
         }
 
-        public void ExecuteQuery(MicrosoftSQLServerCommand sQLServerCommand, ref DataSet dataSet, String TableName)
+        public void ExecuteQuery(MicrosoftSQLServerCommand SQLServerCommand, ref DataSet dataSet, String TableName)
         {
             try
             {
@@ -180,7 +180,7 @@ namespace FenviVo.DataBases
                     dataSet = new DataSet();
                 }
                 // The given name is where Fill puts the rows.
-                adapter = new SqlDataAdapter(sQLServerCommand.GetSqlCommand(ref connection));
+                adapter = new SqlDataAdapter(SQLServerCommand.GetSqlCommand(ref connection));
                 adapter.Fill(dataSet, TableName);
             }
             catch (Exception ex)

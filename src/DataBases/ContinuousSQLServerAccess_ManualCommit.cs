@@ -70,7 +70,7 @@ namespace FenviVo.DataBases
             }
         }
 
-        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand sQLServerCommand)
+        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand SQLServerCommand)
         {
             // Int32.MinValue stays only if the command throws, and then it is never returned.
             Int32 CommandEffectRows = Int32.MinValue;
@@ -80,7 +80,7 @@ namespace FenviVo.DataBases
                 // join the open one, which counts as pending from the moment it begins.
                 if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); TransactionCommitted = false; }
 
-                command = sQLServerCommand.GetSqlCommand(ref connection, ref transaction);
+                command = SQLServerCommand.GetSqlCommand(ref connection, ref transaction);
                 CommandEffectRows = command.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -101,7 +101,7 @@ namespace FenviVo.DataBases
         /// Returns the sum of affected rows over all commands; an empty array gives 0 and never
         /// opens a write.
         /// </summary>
-        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand[] sQLServerCommands)
+        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand[] SQLServerCommands)
         {
             Int32 CommandEffectRows = 0;
             try
@@ -111,7 +111,7 @@ namespace FenviVo.DataBases
                 // This command is never executed; each element builds its own SqlCommand, and
                 // those are not disposed.
                 command = new SqlCommand(String.Empty, connection, transaction);
-                foreach (MicrosoftSQLServerCommand sql in sQLServerCommands)
+                foreach (MicrosoftSQLServerCommand sql in SQLServerCommands)
                 {
                     SqlCommand MultipleCommand = sql.GetSqlCommand(ref connection, ref transaction);
                     CommandEffectRows += MultipleCommand.ExecuteNonQuery();
@@ -128,14 +128,14 @@ namespace FenviVo.DataBases
             return CommandEffectRows;
         }
 
-        public void ExecuteSQLNoneQuery(List<MicrosoftSQLServerCommand> sQLServerCommands)
+        public void ExecuteSQLNoneQuery(List<MicrosoftSQLServerCommand> SQLServerCommands)
         {
             try
             {
                 if (transaction == null || TransactionCommitted) { transaction = connection.BeginTransaction(); TransactionCommitted = false; }
 
                 command = new SqlCommand(String.Empty, connection, transaction);
-                foreach (MicrosoftSQLServerCommand sql in sQLServerCommands)
+                foreach (MicrosoftSQLServerCommand sql in SQLServerCommands)
                 {
                     SqlCommand MultipleCommand = sql.GetSqlCommand(ref connection, ref transaction);
                     MultipleCommand.ExecuteNonQuery();
@@ -175,12 +175,12 @@ namespace FenviVo.DataBases
             }
         }
 
-        public DataTable ExecuteQuery(MicrosoftSQLServerCommand sQLServerCommand, String TableName = "")
+        public DataTable ExecuteQuery(MicrosoftSQLServerCommand SQLServerCommand, String TableName = "")
         {
             try
             {
                 //以 SqlDataAdapter 取得資料後
-                adapter = new SqlDataAdapter(sQLServerCommand.GetSqlCommand(ref connection, ref transaction));
+                adapter = new SqlDataAdapter(SQLServerCommand.GetSqlCommand(ref connection, ref transaction));
                 DataTable Result = new DataTable();
                 if (!String.IsNullOrWhiteSpace(TableName))
                 {
@@ -200,7 +200,7 @@ namespace FenviVo.DataBases
             }
         }
 
-        public void ExecuteQuery(MicrosoftSQLServerCommand sQLServerCommand, ref DataSet dataSet, String TableName)
+        public void ExecuteQuery(MicrosoftSQLServerCommand SQLServerCommand, ref DataSet dataSet, String TableName)
         {
             try
             {
@@ -219,7 +219,7 @@ namespace FenviVo.DataBases
                     // ref.
                     dataSet = new DataSet();
                 }
-                adapter = new SqlDataAdapter(sQLServerCommand.GetSqlCommand(ref connection, ref transaction));
+                adapter = new SqlDataAdapter(SQLServerCommand.GetSqlCommand(ref connection, ref transaction));
                 adapter.Fill(dataSet, TableName);
             }
             catch (Exception ex)

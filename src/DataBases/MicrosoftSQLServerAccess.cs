@@ -51,7 +51,7 @@ namespace FenviVo.DataBases
         ///不對資料庫進行查詢動作且僅需回傳執行後影響列數時執行此方法
         ///</summary>
         ///<param name="SQLServerCommand">欲執行的單一微軟SQL資料庫命令封裝物件</param>
-        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand sQLServerCommand)
+        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand SQLServerCommand)
         {
             Int32 CommandEffectRows = Int32.MinValue;
             try
@@ -62,7 +62,7 @@ namespace FenviVo.DataBases
                 // cannot be rolled back together.
                 transaction = connection.BeginTransaction();
 
-                command = sQLServerCommand.GetSqlCommand(ref connection, ref transaction);
+                command = SQLServerCommand.GetSqlCommand(ref connection, ref transaction);
                 CommandEffectRows = command.ExecuteNonQuery();
 
                 transaction.Commit();
@@ -87,8 +87,8 @@ namespace FenviVo.DataBases
         ///<summary>
         ///不對資料庫進行查詢動作且僅需回傳執行後影響列數時執行此方法
         ///</summary>
-        ///<param name="SQLServerCommand">欲執行的多重微軟SQL資料庫命令封裝物件陣列</param>
-        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand[] sQLServerCommands)
+        ///<param name="SQLServerCommands">欲執行的多重微軟SQL資料庫命令封裝物件陣列</param>
+        public Int32 ExecuteSQLNoneQuery(MicrosoftSQLServerCommand[] SQLServerCommands)
         {
             Int32 CommandEffectRows = 0;
             try
@@ -100,7 +100,7 @@ namespace FenviVo.DataBases
                 // One command is reused: text and parameters are swapped per element, and
                 // Parameters.Clear stops earlier values from carrying over.
                 command = new SqlCommand(String.Empty, connection, transaction);
-                foreach (MicrosoftSQLServerCommand sql in sQLServerCommands)
+                foreach (MicrosoftSQLServerCommand sql in SQLServerCommands)
                 {
                     command.CommandText = sql.CommandBody;
                     command.Parameters.Clear();
