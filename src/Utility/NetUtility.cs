@@ -82,11 +82,11 @@ namespace FenviVo.Utility
                         if (Params != null && Params.Count() > 0)
                         {
                             //組成key=value&key=value的字串
-                            foreach (clsKeyValue var in Params)
+                            foreach (clsKeyValue KeyValue in Params)
                             {
                                 // A null objValue throws NullReferenceException here; duplicate
                                 // keys are both kept and both sent.
-                                Parameter.Add(var.strKey, var.objValue.ToString());
+                                Parameter.Add(KeyValue.strKey, KeyValue.objValue.ToString());
                             }
                             // The body is encoded as UTF-8 after URL encoding, so non-ASCII values
                             // are sent percent-escaped.
@@ -104,10 +104,10 @@ namespace FenviVo.Utility
                         using (WebResponse response = HTTPWebReq.GetResponse())
                         {
                             //取得回應內容
-                            using (Stream resoponseStream = response.GetResponseStream())
+                            using (Stream responseStream = response.GetResponseStream())
                             {
                                 //讀取處理結果
-                                StreamReader Reader = new StreamReader(resoponseStream);
+                                StreamReader Reader = new StreamReader(responseStream);
 
                                 // StreamReader uses UTF-8 unless it finds a byte-order mark,
                                 // whatever charset the response declares.
@@ -186,10 +186,10 @@ namespace FenviVo.Utility
                         using (WebResponse response = HTTPWebReq.GetResponse())
                         {
                             //取得回應內容
-                            using (Stream resoponseStream = response.GetResponseStream())
+                            using (Stream responseStream = response.GetResponseStream())
                             {
                                 //讀取處理結果
-                                StreamReader Reader = new StreamReader(resoponseStream);
+                                StreamReader Reader = new StreamReader(responseStream);
 
                                 Value = Reader.ReadToEnd();
                                 response.Close();

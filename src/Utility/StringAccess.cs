@@ -85,17 +85,17 @@ namespace FenviVo.Utility
                 {
                     String TestWord = InputString.Substring(i, 1);
                     Byte[] Bytes = System.Text.UTF8Encoding.UTF8.GetBytes(TestWord);
-                    Boolean IsFounded = false;
-                    for (Int32 j = 0; j < Result.DiffBytes.Count && !IsFounded; j++)
+                    Boolean IsFound = false;
+                    for (Int32 j = 0; j < Result.DiffBytes.Count && !IsFound; j++)
                     {
                         if (Result.DiffBytes[j].CharBytes == Bytes.Length)
                         {
                             Result.DiffBytes[j].Increase();
-                            IsFounded = true;
+                            IsFound = true;
                         }
                     }
                     // A width not seen yet gets its own count.
-                    if (!IsFounded)
+                    if (!IsFound)
                     {
                         BytesPerCharCount NewWidth = new BytesPerCharCount((UInt32)Bytes.Length);
                         NewWidth.Increase();
